@@ -230,6 +230,9 @@ public sealed class AccountClient
     private sealed record ErrorText(string Code, string Message);
 }
 
+/// <summary>An account as the server describes it: its email and its plan.</summary>
+public sealed record Account(string Email, string Plan);
+
 /// <summary>
 /// Who is signed in, and nothing else: the session <see cref="AccountClient.SignIn(string, string, CancellationToken)"/>
 /// answered, which the caller keeps where it will still be there. <see cref="ToString"/> never

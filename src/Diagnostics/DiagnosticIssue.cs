@@ -1,29 +1,9 @@
 /*
  * Defines one diagnostics finding and the repair it may offer. Which optional fields carry data
- * depends on the finding: TweakId goes with CatalogTweak, and DisplayDevice and TargetHz with
+ * depends on the finding: TweakId goes with Tweak, and DisplayDevice and TargetHz with
  * display findings. ManualSteps defaults to an empty list.
  */
 namespace Pulse.Core.Diagnostics;
-
-/// <summary>How a finding can be cleared: not at all, by a display rate repair, by applying a catalogue
-/// tweak, or by steps the user follows by hand.</summary>
-public enum FixKind
-{
-    None,
-    DisplayRate,
-    CatalogTweak,
-    Manual
-}
-
-/// <summary>
-/// Declared from least to most serious; Info is the default value.
-/// </summary>
-public enum Severity
-{
-    Info,
-    Warning,
-    Critical
-}
 
 /// <summary>One diagnostics finding: the signal, what it means in Pulse's words, how far it reaches, and
 /// how (if at all) Pulse can repair it.</summary>
@@ -40,7 +20,7 @@ public sealed record DiagnosticIssue
     public string Detail { get; init; } = "";
 
     /// <summary>
-    /// Left unset, a finding is Info.
+    /// Left unset, a finding is a Recommendation, the first and most serious.
     /// </summary>
     public Severity Severity { get; init; }
 

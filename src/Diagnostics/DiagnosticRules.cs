@@ -8,7 +8,6 @@
  */
 using Pulse.Core.Engine;
 using Pulse.Core.Hardware;
-using Pulse.Core.Optimization;
 using Pulse.Core.Platform;
 
 namespace Pulse.Core.Diagnostics;

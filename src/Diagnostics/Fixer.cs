@@ -8,4 +8,4 @@ namespace Pulse.Core.Diagnostics;
 
 public enum FixKind { None, Manual, Tweak, RefreshRate, OpenStartup, OpenCleanup }
 
-public enum Severity { Issue, Info, Passed }
+public enum Severity { Recommendation, Info, Passed }

@@ -69,9 +69,9 @@ public sealed class ChangeJournal
     /// <summary>Whether a change touches a registry hive the account keeps to itself.</summary>
     private static bool IsPersonal(ChangeSet set) => set.Steps.Any(s => s switch
     {
-        RegistryUndo { Hive: RegistryHive.CurrentUser } => true,
-        RegistryPartUndo { Hive: RegistryHive.CurrentUser } => true,
-        CreatedKeyUndo { Hive: RegistryHive.CurrentUser } => true,
+        RegistryUndo { Hive: RegHive.CurrentUser } => true,
+        RegistryPartUndo { Hive: RegHive.CurrentUser } => true,
+        CreatedKeyUndo { Hive: RegHive.CurrentUser } => true,
         _ => false,
     });
 

@@ -1,3 +1,4 @@
+using Pulse.Core.Accounts;
 using Pulse.Core.Games;
 using Pulse.Core.Platform;
 using Pulse.Core.Startup;
@@ -25,7 +26,7 @@ public sealed class ChangedBackFinder
     public static string Key(ChangeSet change) => $"{change.Id:N}:{change.Steps.Count}";
 
     /// What is on again. It skips a change that is not the last one of its kind, and one you told it not to ask about again.
-    public IReadOnlyList<ChangedBack> Find(License license, IReadOnlyCollection<string> leftAlone)
+    public IReadOnlyList<ChangedBack> Find(AccountSession license, IReadOnlyCollection<string> leftAlone)
     {
         var journal = _engine.Journal;
         var apps = new Lazy<IReadOnlyList<StartupEntry>>(_startup.List);
@@ -56,7 +57,7 @@ public sealed class ChangedBackFinder
         return found;
     }
 
-    private string? Tweak(ChangeSet change, License license)
+    private string? Tweak(ChangeSet change, AccountSession license)
     {
         var tweak = _engine.Find(change.RefId);
         if (tweak is null || tweak.IsPro && !license.IsPro
@@ -65,7 +66,7 @@ public sealed class ChangedBackFinder
         return L.T(tweak.Name);
     }
 
-    private string? Game(ChangeSet change, License license)
+    private string? Game(ChangeSet change, AccountSession license)
     {
         if (!license.IsPro || Read(change) is not var (game, id)) return null;
         var status = _tuner.GetStatus(game, id);
@@ -104,14 +105,14 @@ public sealed class ChangedBackFinder
 
     /// <summary>Ask again for the picked ones — everything they asked from.</summary>
     public (IReadOnlyList<(string Title, OperationResult Result)> Done, RestorePointResult? RestorePoint)
-        SetAgain(IReadOnlyList<ChangedBack> items, License license, bool restorePoint)
+        SetAgain(IReadOnlyList<ChangedBack> items, AccountSession license, bool restorePoint)
     {
         var done = new List<(string Title, OperationResult Result)>();
         var tweaks = items.Where(i => i.Change.Kind == "tweak").ToList();
         RestorePointResult? point = null;
         if (tweaks.Count > 0)
         {
-            var batch = _engine.Apply(new(tweaks.Select(t => t.Change.RefId)), license, restorePoint);
+            var batch = _engine.Apply(tweaks.Select(t => t.Change.RefId).ToList(), license, restorePoint);
             point = batch.RestorePoint;
             done.AddRange(batch.Results.Select(r => (_engine.Find(r.Id) is { } t ? L.T(t.Name) : r.Id, r)));
         }

@@ -6,6 +6,7 @@
  * GetStatus before acting. Every public method that changes anything holds one lock, so batches
  * never interleave.
  */
+using Pulse.Core.Accounts;
 using Pulse.Core.Platform;
 
 namespace Pulse.Core.Engine;
@@ -89,7 +90,7 @@ public sealed class OptimizationEngine
     public IReadOnlyList<TweakStatus> GetStatuses() => Catalog.Select(GetStatus).ToList();
 
     /// <summary>Applies the requested optimizations. Nothing changes for a tweak that is already applied.</summary>
-    public BatchResult Apply(IReadOnlyCollection<string> ids, License license, bool createRestorePoint)
+    public BatchResult Apply(IReadOnlyCollection<string> ids, AccountSession license, bool createRestorePoint)
     {
         lock (_gate)
         {

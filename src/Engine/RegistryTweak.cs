@@ -16,25 +16,27 @@ namespace Pulse.Core.Engine;
 /// <param name="Target">What the tweak sets, or null to remove the value.</param>
 /// <param name="Default">What Windows ships, or null when Windows ships the value absent.</param>
 /// <param name="AbsentMeansTarget">Absent already gives the value the tweak wants, so the setting is met without the value existing.</param>
-/// <param name="IsOk">For when shipped is already "as good or better than us": enough, rather than exact.</param>
+/// <param name="HealthyWhen">For when shipped is already "as good or better than us": enough, rather than exact.</param>
 /// <param name="Part">For when the value means one thing among several, so only one thing in it is ours.</param>
+/// <param name="CheckOnly">A setting Pulse makes sure of and never turns back: applied and judged like the others, left out of restoring defaults.</param>
 public sealed record RegSetting(
     RegHive Hive,
     string Key,
     string Name,
-    RegValue Target,
-    RegValue Default,
+    RegValue? Target,
+    RegValue? Default = null,
     bool AbsentMeansTarget = false,
-    Func<RegValue, bool>? IsOk = null,
-    RegPart? Part = null)
+    Func<RegValue?, bool>? HealthyWhen = null,
+    RegPart? Part = null,
+    bool CheckOnly = false)
 {
     /// <summary>
-    /// IsOk decides on its own when it is set, and it is passed null for an absent value. Otherwise
+    /// HealthyWhen decides on its own when it is set, and it is passed null for an absent value. Otherwise
     /// a present value must equal Target. An absent value matches when Target is null or
     /// AbsentMeansTarget is set; for example, with Target 1 and nothing present, the setting
     /// matches only if AbsentMeansTarget is true.
     /// </summary>
-    public bool Matches(RegValue? current) => IsOk is { } ok ? ok(current!)
+    public bool Matches(RegValue? current) => HealthyWhen is { } ok ? ok(current)
         : current is not null ? current == Target
         : Target is null || AbsentMeansTarget;
 }
@@ -62,7 +64,7 @@ public sealed class RegistryTweak : Tweak
     /// already the platform default.
     /// </summary>
     public override bool CanTurnOff(SystemContext sys) =>
-        DefaultsKnown && Resolve(sys).Any(s => !s.Matches(s.Default));
+        DefaultsKnown && Resolve(sys).Any(s => !s.CheckOnly && !s.Matches(s.Default));
 
     /// <summary>
     /// Supplied by tweaks whose settings depend on the running system, for example whether a
@@ -141,8 +143,9 @@ public sealed class RegistryTweak : Tweak
     public override void RestoreDefaults(ChangeRecorder rec)
     {
         // Nothing is skipped here, unlike in Apply, so every setting is rewritten even when it
-        // already has its default. DefaultsKnown is not checked in this method.
-        foreach (var s in Resolve(rec.System))
+        // already has its default, except one that is only checked. DefaultsKnown is not checked
+        // in this method.
+        foreach (var s in Resolve(rec.System).Where(s => !s.CheckOnly))
         {
             // A part setting hands its default to SetRegistryPart even when that default is null.
             if (s.Part is { } p) rec.SetRegistryPart(s.Hive, s.Key, s.Name, p, s.Default);

@@ -18,7 +18,7 @@ public sealed class ServiceTweak : Tweak
     private IEnumerable<ServiceSetting> Installed(SystemContext sys)
     {
         // The query is lazy, so every call checks again which services exist at that moment.
-        return Services.Where(s => sys.Services.Exists(s.Service));
+        return Services.Where(s => sys.Services.GetStartMode(s.Service) is not null);
     }
 
     public override bool IsApplicable(SystemContext sys)

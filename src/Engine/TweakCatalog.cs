@@ -470,7 +470,7 @@ public static class TweakCatalog
         var current = sys.Registry.Read(RegHive.CurrentUser, key, "DirectXUserGlobalSettings");
         // A missing value or a value of any non-string kind is treated as having no existing
         // entries.
-        string? before = current is not null && current.Kind == RegKind.Str ? current.Data : null;
+        string? before = current is not null && current.Kind == RegKind.String ? current.Data : null;
 
         // Only the SwapEffectUpgradeEnable entry is changed; any other entries already in the
         // string are carried into both the applied and the restore value. Passing null below drops
@@ -483,7 +483,7 @@ public static class TweakCatalog
         [
             new RegSetting(RegHive.CurrentUser, key, "DirectXUserGlobalSettings",
                 RegValue.Str(after), undo.Length == 0 ? null : RegValue.Str(undo),
-                HealthyWhen: v => v is not null && v.Kind == RegKind.Str
+                HealthyWhen: v => v is not null && v.Kind == RegKind.String
                     && NameValueList.Get(v.Data, "SwapEffectUpgradeEnable") == "1",
                 Part: new RegPart(PartKind.Entry, "SwapEffectUpgradeEnable")),
         ];
@@ -511,7 +511,7 @@ public static class TweakCatalog
             var flags = sys.Registry.Read(RegHive.CurrentUser, path, "Flags");
             // Skips a missing value, a non-string value or text that is not an integer, such as an
             // empty string.
-            if (flags is null || flags.Kind != RegKind.Str || !int.TryParse(flags.Data, out int value)) continue;
+            if (flags is null || flags.Kind != RegKind.String || !int.TryParse(flags.Data, out int value)) continue;
             // When the feature is already enabled, the whole Flags value is left alone, shortcut
             // included.
             if ((value & 1) != 0) continue; // the feature itself is in use
@@ -562,7 +562,7 @@ public static class TweakCatalog
             // *PhysicalMediaType 14 mark wired Ethernet.
             var device = sys.Registry.Read(RegHive.LocalMachine, key, "MatchingDeviceId");
             // The device id must be a string starting with PCI\ or USB\, in any letter case.
-            bool wired = device is not null && device.Kind == RegKind.Str
+            bool wired = device is not null && device.Kind == RegKind.String
                 && (device.Data.StartsWith(@"PCI\", StringComparison.OrdinalIgnoreCase)
                     || device.Data.StartsWith(@"USB\", StringComparison.OrdinalIgnoreCase));
             // A card must pass all three tests. Wireless cards fail the *PhysicalMediaType test
@@ -576,7 +576,7 @@ public static class TweakCatalog
                 var value = sys.Registry.Read(RegHive.LocalMachine, key, flag);
                 // Only switches the driver already stores as strings are changed. An absent switch
                 // is never created, and a DWord one is skipped.
-                if (value is null || value.Kind != RegKind.Str) continue;
+                if (value is null || value.Kind != RegKind.String) continue;
                 // The enum subkey lists the values a driver will accept; skip a switch that does not accept 0.
                 string index = $@"{key}\Ndi\params\{flag}\enum";
                 // When there is no enum subkey, the switch is still added. When the enum subkey
@@ -611,7 +611,7 @@ public static class TweakCatalog
             // IPAddress is expected as a multi-string, since an interface can list several static
             // addresses.
             var ip = sys.Registry.Read(RegHive.LocalMachine, key, "IPAddress");
-            bool hasAddress = (dhcp is not null && dhcp.Kind == RegKind.Str && IsRealAddress(dhcp.Data))
+            bool hasAddress = (dhcp is not null && dhcp.Kind == RegKind.String && IsRealAddress(dhcp.Data))
                 || (ip is not null && ip.Kind == RegKind.MultiString && ip.AsMulti().Any(IsRealAddress));
             // Interfaces with no address get nothing written.
             if (!hasAddress) continue;

@@ -98,7 +98,7 @@ public sealed partial class GameFinder(IRegistry registry, string? programData =
         // Only string-kind values with at least one character count; a missing value, an empty
         // string or any other kind yields null.
         var value = registry.Read(hive, key, name);
-        return value is { Kind: RegKind.String or RegKind.Expand, Data.Length: > 0 } ? value.Data : null;
+        return value is { Kind: RegKind.String or RegKind.ExpandString, Data.Length: > 0 } ? value.Data : null;
     }
 
     private const string StoreKey =
@@ -308,6 +308,18 @@ public sealed partial class GameFinder(IRegistry registry, string? programData =
         var file = Path.GetFileName(exe);
         return Helper.IsMatch(file) || Other.IsMatch(file) ||
                IsUnder(exe, Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+    }
+
+    /// <summary>The most game-like executable in an install folder, with the one the launcher names
+    /// as told; helpers are left out, and null when the folder holds none.</summary>
+    private static string? PickExe(Install install, List<string> played)
+    {
+        var everywhere = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true };
+        return Directory.EnumerateFiles(install.Folder, "*.exe", everywhere)
+            .Where(exe => !NotAGame(exe))
+            .OrderByDescending(exe => Score(exe, install, played, install.Exe ?? ""))
+            .ThenBy(exe => exe.Count(c => c == Path.DirectorySeparatorChar))
+            .FirstOrDefault();
     }
 
     /// <summary>Picks the most game-like executable from an install

@@ -9,6 +9,7 @@
  */
 using System.Globalization;
 using System.Text.RegularExpressions;
+using Pulse.Core.Accounts;
 using Pulse.Core.Engine;
 using Pulse.Core.Platform;
 
@@ -79,7 +80,7 @@ public sealed class GameTuner(OptimizationEngine engine)
         }
     }
 
-    public OperationResult Set(GameInfo game, GameSettingId id, bool on, License license)
+    public OperationResult Set(GameInfo game, GameSettingId id, bool on, AccountSession license)
     {
         var refId = RefId(game, id);
         // Description of the change set; the off path prefixes it with "Turned off: ".
@@ -224,7 +225,7 @@ public sealed class GameTuner(OptimizationEngine engine)
     {
         var v = Sys.Registry.Read(hive, key, name);
         // Values of any other registry kind read as absent.
-        return v is { Kind: RegKind.Str or RegKind.ExpandStr } ? v.Data : null;
+        return v is { Kind: RegKind.String or RegKind.ExpandString } ? v.Data : null;
     }
 
     private string? Layers(RegHive hive, GameInfo game) => Text(hive, LayersKey, game.ExePath);

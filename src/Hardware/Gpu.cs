@@ -4,6 +4,6 @@
  */
 namespace Pulse.Core.Hardware;
 
-public enum GpuVendor { Nvidia, Amd, Intel, Microsoft, Other }
+public enum GpuVendor { Nvidia, Amd, Intel, Microsoft, Other, Unknown }
 
 public enum MediaKind { Unknown, Hdd, Ssd }

@@ -40,6 +40,41 @@ public sealed record WifiInfo(int? SignalPercent, string? Band)
     [DllImport("wlanapi.dll", EntryPoint = "WlanFreeMemory")]
     private static extern void WlanFreeMemory(nint memory);
 
+    /// <summary>The first PHY type that may use 6 GHz: 802.11ax.</summary>
+    private const int Ax = 10;
+
+    /// <summary>What the adapter with this id reports of its link, or null when any call fails.</summary>
+    public static WifiInfo? Read(string adapterId)
+    {
+        if (!Guid.TryParse(adapterId, out var adapter)) return null;
+        try
+        {
+            if (WlanOpenHandle(2, 0, out _, out var client) != 0) return null;
+            try
+            {
+                if (WlanQueryInterface(client, ref adapter, CurrentConnection, 0, out _, out var connection, 0) != 0) return null;
+                int signal, kind;
+                try
+                {
+                    signal = Marshal.ReadInt32(connection, SignalOffset);
+                    kind = Marshal.ReadInt32(connection, KindOffset);
+                }
+                finally { WlanFreeMemory(connection); }
+
+                if (WlanQueryInterface(client, ref adapter, ChannelNumber, 0, out _, out var number, 0) != 0) return null;
+                int channel;
+                try { channel = Marshal.ReadInt32(number); }
+                finally { WlanFreeMemory(number); }
+                return new WifiInfo(signal, BandOf(channel, kind >= Ax));
+            }
+            finally { WlanCloseHandle(client, 0); }
+        }
+        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
+        {
+            return null;
+        }
+    }
+
     /// <returns>"2.4 GHz", "5 GHz" or "6 GHz", or null when the channel does not tell.</returns>
     public static string? BandOf(int channel, bool maybe6) => channel switch
     {

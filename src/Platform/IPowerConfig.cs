@@ -19,7 +19,7 @@ public interface IPowerConfig
 
     void DeleteScheme(Guid id);
 
-    PowerValue GetValue(Guid scheme, Guid subgroup, Guid setting);
+    PowerValue? GetValue(Guid scheme, Guid subgroup, Guid setting);
 
     void SetAcValue(Guid scheme, Guid subgroup, Guid setting, uint value);
 

@@ -60,7 +60,8 @@ public sealed class Updater
     public async Task<ReadyUpdate?> Fetch(Action<double>? progress = null, CancellationToken cancel = default)
     {
         var release = await Ask(cancel).ConfigureAwait(false);
-        if (release == null || release.Version <= Current)
+        // The announced version carries a zero revision, which Current has not.
+        if (release == null || new Version(release.Version.ToString(3)) <= Current)
         {
             // With nothing to install, leftover installers and partials in the folder are removed.
             Clean();
