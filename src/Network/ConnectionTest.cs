@@ -30,9 +30,20 @@ public sealed class ConnectionTest
     /// waits out its full second when one never comes.
     /// </remarks>
     private const int PatienceMs = 1000;
+    /// <summary>The environment variable that may name other hosts to ping, separated by commas.</summary>
+    public const string Variable = "PULSE_PING";
+
     /// <summary>The internet hosts pinged, in the order tried.</summary>
-    public static readonly IReadOnlyList<IPAddress> Targets =
+    public static readonly IReadOnlyList<IPAddress> Targets = Named(Environment.GetEnvironmentVariable(Variable)) ??
         new[] { IPAddress.Parse("1.1.1.1"), IPAddress.Parse("8.8.8.8") };
+
+    /// <summary>The addresses a setting names, or null when it names none.</summary>
+    private static IPAddress[]? Named(string? setting)
+    {
+        var named = (setting ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(a => IPAddress.TryParse(a, out var address) ? address : null).OfType<IPAddress>().ToArray();
+        return named.Length > 0 ? named : null;
+    }
 
     /// <summary>
     /// Four a second, to see the short bursts a game feels rather than the average.
