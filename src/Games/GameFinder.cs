@@ -314,6 +314,7 @@ public sealed partial class GameFinder(IRegistry registry, string? programData =
     /// as told; helpers are left out, and null when the folder holds none.</summary>
     private static string? PickExe(Install install, List<string> played)
     {
+        if (!Directory.Exists(install.Folder)) return null;
         var everywhere = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true };
         return Directory.EnumerateFiles(install.Folder, "*.exe", everywhere)
             .Where(exe => !NotAGame(exe))
