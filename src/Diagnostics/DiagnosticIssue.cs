@@ -35,7 +35,7 @@ public sealed record DiagnosticIssue
     /// <summary>What the Fix button names, when there is one; `null` elsewhere.</summary>
     public string? FixLabel { get; init; }
 
-    /// <summary>The catalogue tweak's own identifier when `Fix` is `CatalogTweak`; `null` for every other
+    /// <summary>The catalogue tweak's own identifier when `Fix` is `FixKind.Tweak`; `null` for every other
     /// kind.</summary>
     public string? TweakId { get; init; }
 

@@ -68,8 +68,8 @@ public sealed class Updater
             return null;
         }
         _ = Directory.CreateDirectory(_folder);
-        // Installers and partials for other versions go, and the announced file stays so it can be
-        // reused.
+        // Installers and partials for other versions go; the announced file stays so it can be
+        // reused, and tries.txt stays with its count.
         Clean(release.File);
         var path = Path.Combine(_folder, release.File);
         // A file already under that name with the announced size and hash is reused without a
@@ -261,7 +261,7 @@ public sealed class Updater
                 var name = Path.GetFileName(present);
                 // Only tries.txt and names that fit the installer pattern, .part partials
                 // included, are candidates, so other files in the folder are never touched.
-                if (name != keep && (keep != null || name != "tries.txt") && (name == "tries.txt" || Release.FileName().IsMatch(name)))
+                if (name != keep && (keep == null || name != "tries.txt") && (name == "tries.txt" || Release.FileName().IsMatch(name)))
                     File.Delete(present);
             }
         }

@@ -39,6 +39,7 @@ public class UpdateTests
         Assert.Equal(3, started.Count);
         Assert.Equal(["/update", "/S"], started[0].ArgumentList);
         Assert.True(updater.HasGivenUp(ready));
+        Assert.True(updater.HasGivenUp((await updater.Fetch())!));
         Assert.True(updater.Install(ready, openAfter: true, asked: true, started.Add));
         Assert.Equal("/restart", started[^1].ArgumentList[1]);
         Assert.False(Updater.SetupIsRunning());
