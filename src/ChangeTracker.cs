@@ -74,12 +74,16 @@ public sealed class ChangeTracker : IDisposable
     {
         var desired = GetChildren(value);
         foreach (var child in children[value])
-            if (!desired.Contains(child))
+            if (!desired.Contains(child) && !HeldElsewhere(value, child))
                 Detach(child);
         foreach (var child in desired)
             Attach(child);
         children[value] = desired;
     }
+
+    // A child that another tracked parent still holds stays attached when one parent lets it go.
+    private bool HeldElsewhere(object parent, object child) =>
+        children.Any(p => p.Key != parent && p.Value.Contains(child));
 
     private void PropertyChanged(object? sender, PropertyChangedEventArgs args)
     {
@@ -101,13 +105,14 @@ public sealed class ChangeTracker : IDisposable
         else
         {
             if (args.OldItems is not null)
-                foreach (var item in args.OldItems)
+                foreach (var item in args.OldItems.OfType<object>())
                 {
                     children[sender].Remove(item);
-                    Detach(item);
+                    if (!HeldElsewhere(sender, item))
+                        Detach(item);
                 }
             if (args.NewItems is not null)
-                foreach (var item in args.NewItems)
+                foreach (var item in args.NewItems.OfType<object>())
                 {
                     children[sender].Add(item);
                     Attach(item);

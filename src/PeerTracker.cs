@@ -200,6 +200,16 @@ public sealed class PeerTracker
             Changed?.Invoke();
         }
 
+        // An endpoint that never answered a poll is forgotten once the search has not heard it
+        // for longer than the TTL either.
+        foreach (var (key, endpoint) in _endpoints)
+        {
+            if (!_peers.ContainsKey(key) && now - endpoint.Seen > PresenceTtl)
+            {
+                _endpoints.TryRemove(key, out _);
+            }
+        }
+
         await Task.WhenAll(_endpoints.Select(async pair =>
         {
             // One exchange per key at a time: a slow peer skipped here is polled on a later pass,

@@ -76,7 +76,7 @@ public sealed record Report
         MemPressure = Math.Clamp(MemPressure, 0, 2),
         Temp        = Temp is { } b ? B(b, 0, 150) : null,
         TempHistory = B(TempHistory, 400).Select(v => B(v, 0, 150)).ToArray(),
-        Fans        = (Fans ?? []).Take(8).Select(f => new Fan(B(f.Rpm, 0, 20000), B(f.Min, 0, 20000), B(f.Max, 0, 20000))).ToArray(),
+        Fans        = (Fans ?? []).OfType<Fan>().Take(8).Select(f => new Fan(B(f.Rpm, 0, 20000), B(f.Min, 0, 20000), B(f.Max, 0, 20000))).ToArray(),
         Power       = Power is { } c ? B(c, 0, 2000) : null,
         Thermal     = Math.Clamp(Thermal, 0, 3),
         NetIn       = B(NetIn, 0, 1e12),
@@ -86,8 +86,8 @@ public sealed record Report
         DiskFree    = DiskFree is { } f ? Math.Min(f, 1UL << 50) : null,
         Battery     = Battery is { } s ? new BatteryState(B(s.Level, 0, 1), s.Charging, s.Cycles is { } cy ? Math.Clamp(cy, 0, 100_000) : null, s.Health is { } h ? B(h, 0, 2) : null) : null,
         DriveWear   = DriveWear is { } wear ? B(wear, 0, 2.55) : null,
-        Processes   = Processes?.Take(10).Select(x => new Proc(B(x.Name, 64), B(x.Cpu, 0, 1024))).ToArray(),
-        Containers  = Containers?.DistinctBy(c => c.Id).Take(40)
+        Processes   = Processes?.OfType<Proc>().Take(10).Select(x => new Proc(B(x.Name, 64), B(x.Cpu, 0, 1024))).ToArray(),
+        Containers  = Containers?.OfType<Container>().DistinctBy(c => c.Id).Take(40)
                         .Select(c => new Container(B(c.Id, 80), B(c.Name, 64), B(c.Image, 120), B(c.Cpu, 0, 1024), Math.Min(c.Memory, 1UL << 50), Math.Min(c.MemoryLimit, 1UL << 50))).ToArray(),
         Update      = Update is "checking" or "installing" or "upToDate" or "failed" ? Update : null,
         Platform    = Platform is "macos" or "windows" ? Platform : null,

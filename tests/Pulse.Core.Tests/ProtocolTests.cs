@@ -24,6 +24,9 @@ public class ProtocolTests
         Assert.Null(ProtocolJson.DecodeReport("{ not json"u8));
         Assert.Equal(new UpdateReply("installing"), ProtocolJson.DecodeUpdateReply(ProtocolJson.Encode(new UpdateReply("installing"))));
         Assert.Null(ProtocolJson.DecodeUpdateReply(ProtocolJson.Encode(new UpdateReply(""))));
+
+        var holes = ProtocolJson.DecodeReport("""{"fans":[null],"processes":[null],"containers":[null]}"""u8)!;
+        Assert.Equal((0, 0, 0), (holes.Fans.Length, holes.Processes!.Length, holes.Containers!.Length));
     }
 
     [Fact]
@@ -40,9 +43,11 @@ public class ProtocolTests
         child.Name = "b";
         root.Items.Add(new Node());
         root.Items[0].Name = "c";
+        root.Items.Add(null!);
 
         Assert.Single(seen, x => x == child);
         Assert.Equal([child, root, root.Items, root.Items[0]], seen.Distinct());
+        Assert.Same(root.Items, seen[^1]);
     }
 
     private sealed class Node : INotifyPropertyChanged
