@@ -32,7 +32,7 @@ public sealed class ChangeSet
     [JsonIgnore]
     public bool IsActive => RevertedAt == null;
 
-    public string Kind { get; init; } = "tweak";
+    public string Kind { get; init; } = ChangeKinds.Tweak;
     public string RefId { get; init; } = "";
     public string Title { get; init; } = "";
     public DateTimeOffset AppliedAt { get; init; } = DateTimeOffset.Now;

@@ -40,9 +40,9 @@ public sealed class ChangedBackFinder
             {
                 var title = change.Kind switch
                 {
-                    "tweak" => Tweak(change, license),
-                    "game" => Game(change, license),
-                    "startup" => App(change, apps.Value) is { } a
+                    ChangeKinds.Tweak => Tweak(change, license),
+                    ChangeKinds.Game => Game(change, license),
+                    ChangeKinds.Startup => App(change, apps.Value) is { } a
                         ? L.F($"{a.Name} starting with Windows") : null,
                     _ => null
                 };
@@ -108,7 +108,7 @@ public sealed class ChangedBackFinder
         SetAgain(IReadOnlyList<ChangedBack> items, AccountSession license, bool restorePoint)
     {
         var done = new List<(string Title, OperationResult Result)>();
-        var tweaks = items.Where(i => i.Change.Kind == "tweak").ToList();
+        var tweaks = items.Where(i => i.Change.Kind == ChangeKinds.Tweak).ToList();
         RestorePointResult? point = null;
         if (tweaks.Count > 0)
         {
@@ -119,10 +119,10 @@ public sealed class ChangedBackFinder
         var apps = new Lazy<IReadOnlyList<StartupEntry>>(_startup.List);
         foreach (var (change, title) in items)
         {
-            if (change.Kind == "game" && Read(change) is var (game, id))
+            if (change.Kind == ChangeKinds.Game && Read(change) is var (game, id))
                 done.Add((title, _tuner.Set(game, id, true, license)));
-            else if (change.Kind == "startup" && App(change, apps.Value) is { } entry)
-                done.Add((entry.Name, _engine.RunJournaled("startup", entry.Id, change.Title,
+            else if (change.Kind == ChangeKinds.Startup && App(change, apps.Value) is { } entry)
+                done.Add((entry.Name, _engine.RunJournaled(ChangeKinds.Startup, entry.Id, change.Title,
                     rec => _startup.SetEnabled(entry, false, rec))));
         }
         return (done, point);

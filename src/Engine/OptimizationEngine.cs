@@ -51,7 +51,7 @@ public sealed class OptimizationEngine
             // that is still in effect and that HarmOn flags for this device therefore shows as
             // AppliedByPulse with the harm note, never as NotApplicable.
             if (tweak.HarmOn(System.Device) is { } harm
-                && Journal.ActiveFor("tweak", tweak.Id) is not null && tweak.IsApplied(System))
+                && Journal.ActiveFor(ChangeKinds.Tweak, tweak.Id) is not null && tweak.IsApplied(System))
             {
                 return new TweakStatus(tweak, TweakState.AppliedByPulse, L.T(harm));
             }
@@ -69,7 +69,7 @@ public sealed class OptimizationEngine
 
             // Only a value that is set and has no active "tweak" change set counts as set outside
             // Pulse. CanTurnOff is evaluated only in that branch.
-            return Journal.ActiveFor("tweak", tweak.Id) is not null
+            return Journal.ActiveFor(ChangeKinds.Tweak, tweak.Id) is not null
                 ? new TweakStatus(tweak, TweakState.AppliedByPulse)
                 : new TweakStatus(tweak, TweakState.Applied, L.T("Already set outside Pulse."),
                     CanTurnOff: tweak.CanTurnOff(System));
@@ -151,7 +151,7 @@ public sealed class OptimizationEngine
         // An active "restore" set means Revert earlier put back the Windows default. Undoing that
         // set first may bring the tweaked value back. If it then reads as Applied, this returns
         // success without writing a new tweak set. Otherwise it applies normally.
-        var active = Journal.ActiveFor("restore", tweak.Id);
+        var active = Journal.ActiveFor(ChangeKinds.Restore, tweak.Id);
         if (active is not null && RevertChangeSet(active.Id).Success && GetStatus(tweak).State == TweakState.Applied)
         {
             return Applied(tweak);
@@ -169,14 +169,14 @@ public sealed class OptimizationEngine
             {
                 // Appending to a set that is still active keeps one change set per tweak, so a
                 // single revert undoes every step.
-                var continuing = Journal.ActiveFor("tweak", tweak.Id);
+                var continuing = Journal.ActiveFor(ChangeKinds.Tweak, tweak.Id);
                 if (continuing is not null)
                 {
                     Journal.AppendSteps(continuing.Id, recorder.Steps);
                 }
                 else
                 {
-                    Journal.Add(new ChangeSet { Kind = "tweak", RefId = tweak.Id,
+                    Journal.Add(new ChangeSet { Kind = ChangeKinds.Tweak, RefId = tweak.Id,
                         Title = tweak.Name, Steps = recorder.Steps.ToList() });
                 }
             }
@@ -228,7 +228,7 @@ public sealed class OptimizationEngine
                     continue;
                 }
 
-                var ours = Journal.ActiveFor("tweak", id);
+                var ours = Journal.ActiveFor(ChangeKinds.Tweak, id);
                 if (ours is not null)
                 {
                     // RevertChangeSet reports the change set's Guid, so the result's Id is
@@ -260,7 +260,7 @@ public sealed class OptimizationEngine
                 // The default is written as its own "restore" change set. That lets it be reverted
                 // later, and lets ApplyOne undo it before applying again. Because the kind is
                 // "restore", RunJournaled always creates a new set rather than appending.
-                results.Add(RunJournaled("restore", id, "Windows default: " + tweak.Name,
+                results.Add(RunJournaled(ChangeKinds.Restore, id, "Windows default: " + tweak.Name,
                     tweak.RestoreDefaults) with { Id = id });
             }
 
@@ -359,8 +359,8 @@ public sealed class OptimizationEngine
                     // A "game" set takes new steps under any active set for the same refId. A
                     // "startup" set does so only when the title also matches. Every other case
                     // starts a new change set.
-                    if (active is not null && (kind == "game"
-                        || (kind == "startup" && active.Title == title)))
+                    if (active is not null && (kind == ChangeKinds.Game
+                        || (kind == ChangeKinds.Startup && active.Title == title)))
                     {
                         Journal.AppendSteps(active.Id, recorder.Steps);
                     }

@@ -214,7 +214,7 @@ public static class TweakCatalog
         {
             Id = "bg.widgets", Name = "Turn off widgets", Category = Category.Background,
             DynamicSettings = sys => sys.Device.WindowsBuild >= 22000
-                ? [new RegSetting(RegHive.LocalMachine, @"SOFTWARE\Policies\Microsoft\Dsh", "AllowNewsAndInterests", RegValue.DWord(0))]
+                ? [new RegSetting(RegHive.LocalMachine, $@"{Policies}\Dsh", "AllowNewsAndInterests", RegValue.DWord(0))]
                 : [new RegSetting(RegHive.LocalMachine, $@"{Policies}\Windows\Windows Feeds", "EnableFeeds", RegValue.DWord(0))],
             IsPro = true,
             Description = "Windows no longer keeps the widgets board and its news running in the background, which " +

@@ -67,7 +67,7 @@ public sealed class GameTuner(OptimizationEngine engine)
         try
         {
             var on = IsOn(game, id);
-            var pulse = engine.Journal.ActiveFor("game", RefId(game, id)) is not null;
+            var pulse = engine.Journal.ActiveFor(ChangeKinds.Game, RefId(game, id)) is not null;
             // Blocked is only consulted when off, so a setting that is on never shows a reason.
             return new GameSettingStatus(id, on, on && pulse, on ? null : Blocked(game, id));
         }
@@ -99,13 +99,13 @@ public sealed class GameTuner(OptimizationEngine engine)
 
             // Turning a boost back on restores the exact setting we captured
             // before our last off.
-            var old = engine.Journal.ActiveFor("restore", refId);
+            var old = engine.Journal.ActiveFor(ChangeKinds.Restore, refId);
             // Only a successful revert that leaves the setting on counts; otherwise control falls
             // through to a fresh journaled write.
             if (old is not null && engine.RevertChangeSet(old.Id).Success && IsOn(game, id))
                 return OperationResult.Ok(refId, L.T("Done."));
 
-            return engine.RunJournaled("game", refId, q, rec => TurnOn(rec, game, id));
+            return engine.RunJournaled(ChangeKinds.Game, refId, q, rec => TurnOn(rec, game, id));
         }
 
         OperationResult? failure = null;
@@ -113,7 +113,7 @@ public sealed class GameTuner(OptimizationEngine engine)
         // first failed revert.
         while (failure is null || failure.Success)
         {
-            var change = engine.Journal.ActiveFor("game", refId);
+            var change = engine.Journal.ActiveFor(ChangeKinds.Game, refId);
             if (change is null) break;
             failure = engine.RevertChangeSet(change.Id);
         }
@@ -123,7 +123,7 @@ public sealed class GameTuner(OptimizationEngine engine)
         // Reached only when Pulse had no active change, so a setting that is still on was set
         // elsewhere and its prior state goes into a "restore" change set.
         return IsOn(game, id)
-            ? engine.RunJournaled("restore", refId, "Turned off: " + q, rec => TurnOff(rec, game, id))
+            ? engine.RunJournaled(ChangeKinds.Restore, refId, "Turned off: " + q, rec => TurnOff(rec, game, id))
             : OperationResult.Skip(refId, L.T("Already off."));
     }
 
@@ -189,7 +189,7 @@ public sealed class GameTuner(OptimizationEngine engine)
                 rec.CreateKey(RegHive.LocalMachine, ImageKey + game.ExeName);
                 rec.CreateKey(RegHive.LocalMachine, PriorityKey(game));
                 rec.SetRegistry(RegHive.LocalMachine, PriorityKey(game), "CpuPriorityClass",
-                    RegValue.DWord(6));
+                    RegValue.DWord(AboveNormal));
                 break;
             default:
                 // IsOn was false before this point, so the flag is not yet in the list.

@@ -51,7 +51,7 @@ public sealed record PingStats(int Sent, int Answered, double Typical, double Sl
         // all.Count is at least one here, since some ping was answered, so the loss percentage is
         // always defined.
         return new PingStats(all.Count, times.Count,
-            Typical: At(sorted, 0.5), Slow: At(sorted, 0.95),
+            Typical: typical, Slow: At(sorted, 0.95),
             Jitter: jitter, LossPercent: 100.0 * lost / all.Count,
             Freezes: froze);
     }
