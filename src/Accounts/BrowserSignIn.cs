@@ -236,10 +236,10 @@ public sealed class BrowserSignIn : IDisposable
             else if (field == "state") state = value;
         }
         // A missing state stays empty and never equals the 43-character random state.
-        var quiet = System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
+        var stateMatches = System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
             Encoding.ASCII.GetBytes(state), Encoding.ASCII.GetBytes(_state));
         // The code must be 1 to 256 characters drawn from letters, digits and - . _ ~.
-        return quiet && code.Length is > 0 and <= 256
+        return stateMatches && code.Length is > 0 and <= 256
             && code.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_' or '~')
             ? code : null;
     }

@@ -97,14 +97,14 @@ public sealed class RegistryTweak : Tweak
         // whose null Key drops it out. Locations are compared ordinally and without case, because
         // registry key and value names are case-insensitive.
         var done = (from step in steps
-                    let drain = step switch
+                    let location = step switch
                     {
                         RegistryUndo u => (u.Hive, u.Key, u.Name),
                         RegistryPartUndo u => (u.Hive, u.Key, u.Name),
                         _ => default((RegHive Hive, string Key, string Name))
                     }
-                    where drain.Key is not null
-                    select $"{drain.Hive}\\{drain.Key}\\{drain.Name}")
+                    where location.Key is not null
+                    select $"{location.Hive}\\{location.Key}\\{location.Name}")
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // When the steps name no setting, nothing is checked and the result is true.

@@ -187,10 +187,10 @@ public sealed partial class GameFinder(IRegistry registry, string? programData =
                 // addons/launchable tag is absent; any engines or plugins tag always drops it.
                 if (categories.Any(k => k.StartsWith("engines") || k.StartsWith("plugins")) ||
                     categories.Contains("addons") && !categories.Contains("addons/launchable")) continue;
-                if (Text2(item, "DisplayName") is not { Length: > 0 } name ||
-                    Text2(item, "InstallLocation") is not { Length: > 0 } location ||
+                if (JsonText(item, "DisplayName") is not { Length: > 0 } name ||
+                    JsonText(item, "InstallLocation") is not { Length: > 0 } location ||
                     Clean(location) is not { } folder) continue;
-                var exe = Text2(item, "LaunchExecutable");
+                var exe = JsonText(item, "LaunchExecutable");
                 if (exe is not { Length: > 0 } || !Directory.Exists(folder)) continue;
                 // The declared launch executable is joined to the folder and cleaned, and is
                 // passed on even when that file does not exist.
@@ -409,7 +409,7 @@ public sealed partial class GameFinder(IRegistry registry, string? programData =
     /// <summary>
     /// Returns null unless the property exists and holds a JSON string.
     /// </summary>
-    private static string? Text2(System.Text.Json.JsonElement item, string name) =>
+    private static string? JsonText(System.Text.Json.JsonElement item, string name) =>
         item.TryGetProperty(name, out var value) && value.ValueKind == System.Text.Json.JsonValueKind.String ? value.GetString() : null;
 
     /// <summary>A display name for a game found outside any launcher:

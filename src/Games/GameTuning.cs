@@ -84,7 +84,7 @@ public sealed class GameTuner(OptimizationEngine engine)
     {
         var refId = RefId(game, id);
         // Description of the change set; the off path prefixes it with "Turned off: ".
-        var q = game.Name + ": " + Name(id).ToLower(CultureInfo.InvariantCulture);
+        var title = game.Name + ": " + Name(id).ToLower(CultureInfo.InvariantCulture);
         if (on)
         {
             // The licence is checked only when turning on; turning off never checks it.
@@ -105,25 +105,25 @@ public sealed class GameTuner(OptimizationEngine engine)
             if (old is not null && engine.RevertChangeSet(old.Id).Success && IsOn(game, id))
                 return OperationResult.Ok(refId, L.T("Done."));
 
-            return engine.RunJournaled(ChangeKinds.Game, refId, q, rec => TurnOn(rec, game, id));
+            return engine.RunJournaled(ChangeKinds.Game, refId, title, rec => TurnOn(rec, game, id));
         }
 
-        OperationResult? failure = null;
+        OperationResult? reverted = null;
         // Reverts the active "game" change sets for this RefId one at a time, and stops at the
         // first failed revert.
-        while (failure is null || failure.Success)
+        while (reverted is null || reverted.Success)
         {
             var change = engine.Journal.ActiveFor(ChangeKinds.Game, refId);
             if (change is null) break;
-            failure = engine.RevertChangeSet(change.Id);
+            reverted = engine.RevertChangeSet(change.Id);
         }
         // After at least one revert, the last successful result is returned and TurnOff never
         // runs.
-        if (failure is not null) return failure;
+        if (reverted is not null) return reverted;
         // Reached only when Pulse had no active change, so a setting that is still on was set
         // elsewhere and its prior state goes into a "restore" change set.
         return IsOn(game, id)
-            ? engine.RunJournaled(ChangeKinds.Restore, refId, "Turned off: " + q, rec => TurnOff(rec, game, id))
+            ? engine.RunJournaled(ChangeKinds.Restore, refId, "Turned off: " + title, rec => TurnOff(rec, game, id))
             : OperationResult.Skip(refId, L.T("Already off."));
     }
 

@@ -68,11 +68,11 @@ public static class HardwareRules
 
         // The name is used only when the id carries none of the known vendor ids, and the checks
         // run in order, so a name containing both "NVIDIA" and "AMD" counts as Nvidia.
-        var auto = name.ToUpperInvariant();
-        if (auto.Contains("NVIDIA")) return GpuVendor.Nvidia;
-        if (auto.Contains("AMD") || auto.Contains("RADEON")) return GpuVendor.Amd;
-        if (auto.Contains("INTEL")) return GpuVendor.Intel;
-        if (auto.Contains("MICROSOFT") || auto.Contains("BASIC DISPLAY")) return GpuVendor.Microsoft;
+        var upperName = name.ToUpperInvariant();
+        if (upperName.Contains("NVIDIA")) return GpuVendor.Nvidia;
+        if (upperName.Contains("AMD") || upperName.Contains("RADEON")) return GpuVendor.Amd;
+        if (upperName.Contains("INTEL")) return GpuVendor.Intel;
+        if (upperName.Contains("MICROSOFT") || upperName.Contains("BASIC DISPLAY")) return GpuVendor.Microsoft;
         return GpuVendor.Other;
     }
 
