@@ -198,7 +198,6 @@ public sealed class OptimizationEngine
 
     private static OperationResult Applied(Tweak tweak)
     {
-        var id = tweak.Id;
         // For example, AfterRestart gives "Applied. Takes effect after a restart.", and the same
         // value is copied onto the result for the caller.
         var message = tweak.TakesEffect switch
@@ -207,7 +206,7 @@ public sealed class OptimizationEngine
             TakesEffect.AfterRestart => L.T("Applied. Takes effect after a restart."),
             _ => L.T("Applied.")
         };
-        return OperationResult.Ok(id, message) with { TakesEffect = tweak.TakesEffect };
+        return OperationResult.Ok(tweak.Id, message) with { TakesEffect = tweak.TakesEffect };
     }
 
     /// <summary>Reverts our changes for the given optimizations, or restores the Windows default for one set outside Pulse.</summary>

@@ -70,8 +70,7 @@ public sealed partial class GameFinder(IRegistry registry, string? programData =
         {
             // A path another source already found keeps that entry's name and source; only unknown
             // paths get the AddedByUser label.
-            var source = games.GetValueOrDefault(exe);
-            games[exe] = source ??
+            games[exe] = games.GetValueOrDefault(exe) ??
                          new GameInfo(NameOf(exe), exe, AddedByUser);
         }
 
@@ -392,7 +391,7 @@ public sealed partial class GameFinder(IRegistry registry, string? programData =
         // The first match wins and its value may be empty; name is placed into the pattern without
         // escaping.
         var match = Regex.Match(text, $"\"{name}\"\\s+\"([^\"]*)\"", RegexOptions.IgnoreCase);
-        return match is { Success: true } && match.Groups[1].Value is var body ? body : null;
+        return match.Success ? match.Groups[1].Value : null;
     }
 
     /// <summary>Runtimes and tools some launchers carry in the same
@@ -431,8 +430,7 @@ public sealed partial class GameFinder(IRegistry registry, string? programData =
                 var name = value?.Trim();
                 // A candidate must be 2 to 59 characters long after trimming; ProductName is tried
                 // before FileDescription.
-                if (name is not null and var trimmed &&
-                    trimmed.Length is > 1 and < 60 &&
+                if (name is { Length: > 1 and < 60 } &&
                     !name.Contains("Unreal", StringComparison.OrdinalIgnoreCase) &&
                     !name.StartsWith("BootstrapPackagedGame", StringComparison.OrdinalIgnoreCase))
                     return name;

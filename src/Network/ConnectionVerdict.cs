@@ -217,7 +217,7 @@ public sealed record ConnectionVerdict(string Title, string Detail, IReadOnlyLis
                 L.F($"A ping takes {Ms(internet.Typical)}, and that hardly changes. This is what the line itself takes, as with mobile or satellite internet."),
                 quiet.Link.IsVpn
                     ? new[] { L.T("Turn the VPN off and test again.") }
-                    : (IReadOnlyList<string>)new[]
+                    : new[]
                     {
                         L.T("Choose the closest server region in the game."),
                         L.T("If you expected a faster line, ask your provider."),

@@ -124,19 +124,18 @@ public sealed class Updater
             {
                 var buffer = new byte[64 * 1024];
                 long done = 0;
-                int i;
-                long k;
-                while ((i = await from.ReadAsync(buffer, limit.Token).ConfigureAwait(false)) > 0)
+                int read;
+                while ((read = await from.ReadAsync(buffer, limit.Token).ConfigureAwait(false)) > 0)
                 {
                     // Each chunk pushes the deadline back by Patience.
                     limit.CancelAfter(Patience);
-                    done = k = done + i;
+                    done += read;
                     // The announcement is checked before the download and the hash after it, so without this the disk fills to whatever the
                     // server sends before either gets a say.
-                    if (k > release.Size)
+                    if (done > release.Size)
                         throw new InvalidDataException("The download is larger than announced.");
-                    hash.AppendData(buffer, 0, i);
-                    await to.WriteAsync(buffer.AsMemory(0, i), limit.Token).ConfigureAwait(false);
+                    hash.AppendData(buffer, 0, read);
+                    await to.WriteAsync(buffer.AsMemory(0, read), limit.Token).ConfigureAwait(false);
                     // Read guarantees a size of at least 1, so this never divides by zero. 100 MB
                     // of a 400 MB installer reports 0.25.
                     progress?.Invoke((double)done / release.Size);
